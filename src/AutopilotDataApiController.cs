@@ -193,6 +193,7 @@ namespace AutopilotManager.Server.Controllers
                     if (isAutoApproved)
                     {
                         // Post to Microsoft Graph
+                        _microsoftGraphController.ControllerContext = ControllerContext;
                         _microsoftGraphController.PostToMicrosoftGraph(id, systemInformation);
                     }
                 }

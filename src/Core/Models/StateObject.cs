@@ -1,0 +1,17 @@
+namespace AutopilotManager.Core.Models
+{
+    public class StateObject
+    {
+        public Guid Id { get; set; }
+        public DateTime CreationTime { get; set; }
+        public string AssignedUserPrincipalName { get; set; }
+        public string SerialNumber { get; set; }
+        public string HardwareHash { get; set; }
+        public string Manufacturer { get; set; }
+        public string Model { get; set; }
+        public string GroupTag { get; set; }
+        public string Comment { get; set; }
+        public string Action { get; set; }
+        public string ProgressMessage { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AutopilotManager.Server.Models
+{
+    public class ErrorViewModel
+    {
+        public string RequestId { get; set; }
+    }
+}
