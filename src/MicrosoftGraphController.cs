@@ -11,6 +11,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Newtonsoft.Json;
 
 namespace AutopilotManager.Server.Controllers
 {
@@ -68,6 +69,8 @@ namespace AutopilotManager.Server.Controllers
                     // GroupTag override from client Web UI has been selected
                     systemInformation.GroupTag = "";
                 }
+
+                deviceInfo.GroupTag = systemInformation.GroupTag;
             }
             else
             {
@@ -77,7 +80,7 @@ namespace AutopilotManager.Server.Controllers
                 }
                 else
                 {
-                    systemInformation.GroupTag = _appSettings.Value.GroupTag;
+                    systemInformation.GroupTag = deviceInfo.GroupTag = _appSettings.Value.GroupTag;
                 }
             }
 
@@ -93,8 +96,6 @@ namespace AutopilotManager.Server.Controllers
                 var cacheEntryOptions = new MemoryCacheEntryOptions().SetAbsoluteExpiration(TimeSpan.FromMinutes(_appSettings.Value?.Timeout ?? 60));
                 deviceInfo = _memoryCache.Set(id, systemInformation, cacheEntryOptions);
             }
-
-            _windowsAutopilotManagerStateService.ProcessingQueue.Enqueue(id);
 
             var assignedUserPrincipalName = "";
 
@@ -122,6 +123,7 @@ namespace AutopilotManager.Server.Controllers
 
             if (_windowsAutopilotManagerStateService.State.TryAdd(id, relevantDeviceInfo))
             {
+                _windowsAutopilotManagerStateService.ProcessingQueue.Enqueue(id);
                 await _windowsAutopilotManagerService.StartAsync(_tokenSource);
 
                 // Get device information and push event and information to Log Analytics
@@ -133,7 +135,7 @@ namespace AutopilotManager.Server.Controllers
                         var logAnalyticsLogJobHardwareHash = string.Empty;
                         if (_appSettings.Value.LogAnalyticsReportHardwareHash)
                         {
-                            logAnalyticsLogJobHardwareHash = @",""Job_HardwareHash"":""" + deviceInfo.HardwareHash + @"""";
+                            logAnalyticsLogJobHardwareHash = @",""Job_HardwareHash"":" + JsonConvert.ToString(deviceInfo.HardwareHash);
                         }
 
                         var auditApprover = string.Empty;
@@ -153,7 +155,7 @@ namespace AutopilotManager.Server.Controllers
                             auditApprover = User.Identity!.Name;
                         }
 
-                        var logAnalyticsUploadStatus = @"[{" + $@"""Job_Approver"":""{auditApprover}"",""Job_ID"":""{id}"",""Job_Action"":""{action}"",""Job_State"":""started"",""Job_SerialNumber"":""{deviceInfo.SerialNumber}"",""Job_Timestamp"":""{DateTime.Now}"",""Job_Model"":""{deviceInfo.Model}"",""Job_Manufacturer"":""{deviceInfo.Manufacturer}"",""Job_Comment"":""{systemInformation.Comment}"",""Job_GroupTag"":""{deviceInfo.GroupTag}""" + "[HARDWAREHASH]}]".Replace("[HARDWAREHASH]", logAnalyticsLogJobHardwareHash);
+                        var logAnalyticsUploadStatus = @"[{" + $@"""Job_Approver"":{JsonConvert.ToString(auditApprover)},""Job_ID"":""{id}"",""Job_Action"":{JsonConvert.ToString(action)},""Job_State"":""started"",""Job_SerialNumber"":{JsonConvert.ToString(deviceInfo.SerialNumber)},""Job_Timestamp"":""{DateTime.Now}"",""Job_Model"":{JsonConvert.ToString(deviceInfo.Model)},""Job_Manufacturer"":{JsonConvert.ToString(deviceInfo.Manufacturer)},""Job_Comment"":{JsonConvert.ToString(systemInformation.Comment)},""Job_GroupTag"":{JsonConvert.ToString(deviceInfo.GroupTag)}" + "[HARDWAREHASH]}]".Replace("[HARDWAREHASH]", logAnalyticsLogJobHardwareHash);
 
                         _logger.LogDebug($"Log Analytics audit data: {logAnalyticsUploadStatus}");
 

@@ -91,6 +91,7 @@ namespace AutopilotManager.Server.Tests
             var id = Guid.NewGuid();
             await PostDevice(client, id, "SN-GRAPH-1");
             await Approve(client, id, "SN-GRAPH-1", "Finance");
+            await Approve(client, id, "SN-GRAPH-1", "Finance");
             Assert.Equal(HttpStatusCode.Accepted, (await client.GetAsync($"/api-autopilot/{id}/result")).StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, (await FinalResult(client, id)).StatusCode);
             Assert.True(IsRegistered("SN-GRAPH-1", "Finance"));
@@ -98,14 +99,15 @@ namespace AutopilotManager.Server.Tests
             var duplicate = await PostAndApprove(client, "SN-GRAPH-1");
             Assert.Equal(HttpStatusCode.Conflict, duplicate.StatusCode);
             Assert.Contains("806: ZtdDeviceAlreadyAssigned", await duplicate.Content.ReadAsStringAsync());
+            Assert.Equal(2, _servers.Stubs.Imports.Values.Count(imported => imported.SerialNumber == "SN-GRAPH-1"));
         }
 
         [Fact]
         public async Task ApprovedDeleteRemovesTheDevice()
         {
-            var client = _servers.Server(Approver, "AppSettings:AllowDeletionInApprovalMode=true").CreateClient();
+            var client = _servers.Server(Approver, "AppSettings:AllowDeletionInApprovalMode=true", "AppSettings:GroupTag=Kiosk").CreateClient();
             await PostAndApprove(client, "SN-GRAPH-2");
-            Assert.True(IsRegistered("SN-GRAPH-2"));
+            Assert.True(IsRegistered("SN-GRAPH-2", "Kiosk"));
 
             Assert.Equal(HttpStatusCode.NoContent, (await PostAndApprove(client, "SN-GRAPH-2", "DELETE")).StatusCode);
             Assert.False(IsRegistered("SN-GRAPH-2"));
@@ -137,7 +139,7 @@ namespace AutopilotManager.Server.Tests
                 var id = Guid.NewGuid();
                 await PostDevice(client, id, "SN-GRAPH-4");
 
-                Assert.Equal(HttpStatusCode.OK, (await Approve(client, id, "SN-GRAPH-4")).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await Approve(client, id, "SN-GRAPH-4", comment: "Desk \"B\" \\2")).StatusCode);
                 Assert.Equal(approver, AuditedApprover(id));
             }
         }

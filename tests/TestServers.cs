@@ -41,9 +41,9 @@ namespace AutopilotManager.Server.Tests
             return client.PostAsync($"/api-autopilot/{id}/save-information", JsonContent.Create(device));
         }
 
-        public static Task<HttpResponseMessage> Approve(HttpClient client, Guid id, string serialNumber, string groupTag = "")
+        public static Task<HttpResponseMessage> Approve(HttpClient client, Guid id, string serialNumber, string groupTag = "", string comment = "")
         {
-            var form = new MultipartFormDataContent { { new StringContent(serialNumber), "SerialNumber" }, { new StringContent(groupTag), "GroupTag" } };
+            var form = new MultipartFormDataContent { { new StringContent(serialNumber), "SerialNumber" }, { new StringContent(groupTag), "GroupTag" }, { new StringContent(comment), "Comment" } };
             return client.PostAsync($"/microsoft-graph/{id}/add-device", form);
         }
 

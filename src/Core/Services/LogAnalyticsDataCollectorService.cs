@@ -8,8 +8,6 @@ namespace AutopilotManager.Core.Services
 {
     public class LogAnalyticsDataCollectorService
     {
-        private const string LogType = "AutopilotManager";
-
         #region Constructor
 
         private readonly HttpClient _httpClient;
@@ -30,13 +28,12 @@ namespace AutopilotManager.Core.Services
             var date = DateTime.UtcNow.ToString("r");
             var stringToSign = $"POST\n{body.Length}\napplication/json\nx-ms-date:{date}\n/api/logs";
 
-            using var hmac = new HMACSHA256(Convert.FromBase64String(settings.LogAnalyticsSharedKey));
-            var signature = Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign)));
+            var signature = Convert.ToBase64String(HMACSHA256.HashData(Convert.FromBase64String(settings.LogAnalyticsSharedKey), Encoding.UTF8.GetBytes(stringToSign)));
 
             using var request = new HttpRequestMessage(HttpMethod.Post, settings.LogAnalyticsUrl) { Content = new ByteArrayContent(body) };
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             request.Headers.TryAddWithoutValidation("Authorization", $"SharedKey {settings.LogAnalyticsWorkspaceId}:{signature}");
-            request.Headers.Add("Log-Type", LogType);
+            request.Headers.Add("Log-Type", "AutopilotManager");
             request.Headers.Add("x-ms-date", date);
 
             using var response = await _httpClient.SendAsync(request);
