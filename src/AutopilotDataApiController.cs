@@ -122,9 +122,7 @@ namespace AutopilotManager.Server.Controllers
                     _logger.LogInformation($"UseValidationFunction = true");
 
                     var isValid = await _azureFunctionsService.ValidateFunction(systemInformation);
-                    var s = isValid ? "valid" : "not valid";
-
-                    _logger.LogInformation($"Device with SerialNumber: '{systemInformation.SerialNumber}' is {s}");
+                    _logger.LogInformation($"Device with SerialNumber: '{systemInformation.SerialNumber}' is {(isValid ? "valid" : "not valid")}");
 
                     if (!isValid)
                     {
@@ -186,9 +184,7 @@ namespace AutopilotManager.Server.Controllers
                     _logger.LogInformation($"UseAutoApprovalFunction = true");
 
                     var isAutoApproved = await _azureFunctionsService.AutoApprovalFunction(systemInformation);
-                    var s = isAutoApproved ? "auto approved" : "not approved";
-
-                    _logger.LogInformation($"Device with SerialNumber: '{systemInformation.SerialNumber}' is {s}");
+                    _logger.LogInformation($"Device with SerialNumber: '{systemInformation.SerialNumber}' is {(isAutoApproved ? "auto approved" : "not approved")}");
 
                     if (isAutoApproved)
                     {
